@@ -2107,7 +2107,7 @@ namespace CYTANOR
 
                 foreach (Scope sc in m_ScopeList)
                 {
-                    if (sc.Type == (ushort)ScopeType.Program)
+                    if (sc.Type == (ushort)SCOPE_TYPE.PROGRAM)
                     {
                         foreach (string progName in sc.Names)
                         {

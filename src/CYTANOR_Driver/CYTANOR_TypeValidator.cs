@@ -36,7 +36,18 @@ namespace CYTANOR
     {
         VALID = 0,
         FAIL = 1,
-        IGNORE = 2
+        IGNORE = 2,
+        UNKNOWN = 3
+    }
+    public enum PREDEFINED_DT
+    {
+        INT = 0,
+        REAL = 1,
+        DINT = 2,
+        SINT = 3,
+        BOOL = 4,
+        STRING = 5,
+        LINT = 6
     }
     public enum PREDEFINED_VERSION_STATUS
     {
