@@ -25,8 +25,8 @@ namespace CYTANOR.Tests
                 byte[] data = File.ReadAllBytes(driverFile);
                 Assert.Equal((uint)data.Length, BitConverter.ToUInt32(data, 0));
                 Assert.Equal((16u << 8) | 3u, BitConverter.ToUInt32(data, 4));
-                //7 base types, Recipe, its TIMER, and the two types of the 1756-IB16
-                Assert.Equal(11u, BitConverter.ToUInt32(data, 140));
+                //7 base types, Recipe, its TIMER, and the three types of the 1756-IB16
+                Assert.Equal(12u, BitConverter.ToUInt32(data, 140));
                 //Batch, Counts, Motor, Local:1:C, Local:1:I, and the program's Step and Start
                 Assert.Equal(7u, BitConverter.ToUInt32(data, 144));
                 //one Scope holding MainProgram
