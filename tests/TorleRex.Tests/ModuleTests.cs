@@ -19,8 +19,7 @@ namespace CYTANOR.Tests
 
         private string TypeOf(string tagName)
         {
-            TagEntry tag = m_Storage.GetTag("0000!" + tagName);
-            return tag == null ? null : m_Storage.DataTypeName(tag.DataType);
+            return Storage.TypeOf(m_Storage, "0000!" + tagName);
         }
 
         private string Members(string dataType)

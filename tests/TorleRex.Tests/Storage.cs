@@ -63,7 +63,8 @@ namespace CYTANOR.Tests
 
         public static string TypeOf(DriverStorage storage, string key)
         {
-            return storage.DataTypeName(storage.GetTag(key).DataType);
+            TagEntry tag = storage.GetTag(key);
+            return tag == null ? null : storage.DataTypeName(tag.DataType);
         }
 
         #endregion Methods
