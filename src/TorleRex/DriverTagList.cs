@@ -7,7 +7,7 @@ namespace CYTANOR
 	{
 		private ArrayList	m_ArrayList;
 
-		public DriverTagList(IComparer comparer)
+		public DriverTagList(IComparer comparer) : base(comparer)
 		{
 			m_ArrayList = new ArrayList();
 		}

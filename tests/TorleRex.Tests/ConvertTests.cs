@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text;
 using Xunit;
 
 namespace CYTANOR.Tests
@@ -25,6 +26,8 @@ namespace CYTANOR.Tests
                 byte[] data = File.ReadAllBytes(driverFile);
                 Assert.Equal((uint)data.Length, BitConverter.ToUInt32(data, 0));
                 Assert.Equal((16u << 8) | 3u, BitConverter.ToUInt32(data, 4));
+                //the name field holds the export's file name alone, 32 UTF-16 characters
+                Assert.Equal("Line1", Encoding.Unicode.GetString(data, 12, 64).TrimEnd('\0'));
                 //7 base types, Recipe, its TIMER, and the three types of the 1756-IB16
                 Assert.Equal(12u, BitConverter.ToUInt32(data, 140));
                 //Batch, Counts, Motor, Local:1:C, Local:1:I, and the program's Step and Start

@@ -72,6 +72,7 @@ namespace CYTANOR.Tests
             Assert.True(storage.GetTag("0000!PartCount").IsAlias);
             Assert.Equal("DINT", Storage.TypeOf(storage, "0000!PartCount"));
             Assert.Equal("DINT", Storage.TypeOf(storage, "0000!Again"));
+            Assert.Equal("INT", Storage.TypeOf(storage, "0000!WordCase"));
             Assert.Equal("BOOL", Storage.TypeOf(storage, "0000!WordBit"));
             Assert.Equal("BOOL", Storage.TypeOf(storage, "0000!ByteBit"));
             Assert.Equal("BOOL", Storage.TypeOf(storage, "0000!FlagBit"));

@@ -41,7 +41,7 @@ namespace CYTANOR
            
             if(m_DriverStorage.TagCount == 0)
             {	
-                int start = strPathFilename.LastIndexOf("\\") + 1;
+                int start = strPathFilename.LastIndexOfAny(new char[] { '\\', '/' }) + 1;
                 int end = strPathFilename.LastIndexOf(".") - start;
                 string strName = strPathFilename.Substring(start, end);
                 m_DriverStorage.Name = strName;
