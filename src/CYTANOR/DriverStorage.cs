@@ -482,7 +482,7 @@ namespace CYTANOR
                 if (IsValidDataTypeName(sub.Name) == false)
                 {
                     invalidDataTypes.Add(dt.Name, DATATYPE_ERR.ERR_SUB_NAME);
-                    return DATATYPE_ERR.ERR_NUM_SUB_ITEM;
+                    return DATATYPE_ERR.ERR_SUB_NAME;
                 }
                 foreach (SubEntry subTemp in dt.SubItems)
                 {
@@ -943,6 +943,10 @@ namespace CYTANOR
                             //because it is not used any more
                             ret = IsDataTypeInUse(dataType, out strParent);
                         } while (ret != DATATYPE_ERR.VALID && ret != DATATYPE_ERR.ERR_IN_USE);
+                        if (ret == DATATYPE_ERR.ERR_IN_USE) //still used by a tag
+                        {
+                            return DeleteDataType(dataType, out strParent, true);
+                        }
                     }
                     ret = DATATYPE_ERR.VALID;
                 }
@@ -1793,7 +1797,7 @@ namespace CYTANOR
                 return null;
             }
 
-            if (scopeIndex - 1 >= sc.Names.Count)
+            if (scopeIndex == 0 || scopeIndex - 1 >= sc.Names.Count)
             {
                 return null;
             }
@@ -2657,7 +2661,10 @@ namespace CYTANOR
                 ArrayList keyList = new ArrayList();
                 Hashtable keyTable = new Hashtable(47);
 
-                ReadModuleIgnore(sr);
+                if (ReadModuleIgnore(sr) == false)
+                {
+                    return;
+                }
                 while ((curLine = sr.ReadLine()) != null)
                 {
                     if (ReadModule(sr, curLine) == false)
@@ -2672,25 +2679,27 @@ namespace CYTANOR
             }
         }
 
-        private void ReadModuleIgnore(StreamReader sr)
+        private bool ReadModuleIgnore(StreamReader sr)
         {
             string curLine = sr.ReadLine();
 
+            m_ModuleIgnore = new Hashtable();
             if (curLine == null || curLine.IndexOf("IGNORE") == -1)
             {
-                return;
+                //no ignore section: the line may start the first module
+                return curLine == null || ReadModule(sr, curLine);
             }
-            m_ModuleIgnore = new Hashtable();
 
             while ((curLine = sr.ReadLine()) != null)
             {
                 curLine = curLine.Trim();
                 if (curLine.IndexOf("END_IGNORE") != -1)
                 {
-                    return;
+                    return true;
                 }
                 m_ModuleIgnore.Add(curLine, null);
             }
+            return true;
         }
 
         private bool ReadModule(StreamReader sr, string curLine)

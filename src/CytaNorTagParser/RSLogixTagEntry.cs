@@ -126,7 +126,7 @@ namespace CYTANOR
             }
             else
             {
-                ArrayData.Dim0 = UInt32.Parse (strInputString.Substring(0, ibracket)) + 1;
+                ArrayData.Dim0 = UInt32.Parse (strInputString.Substring(0, strInputString.IndexOf(']'))) + 1;
                 strInputString = strInputString.Substring(ibracket + 1);
                 if ((ibracket = strInputString.IndexOf('[')) == -1)
                 {
@@ -136,7 +136,7 @@ namespace CYTANOR
                 }
                 else
                 {
-                    ArrayData.Dim1 = UInt32.Parse(strInputString.Substring(0, ibracket)) + 1;
+                    ArrayData.Dim1 = UInt32.Parse(strInputString.Substring(0, strInputString.IndexOf(']'))) + 1;
                     strInputString = strInputString.Substring(ibracket + 1);
                     if ((ibracket = strInputString.IndexOf(']')) == -1)
                         return false;

@@ -36,7 +36,7 @@ namespace CYTANOR
                     nDim = (ulong)dim0 * (ulong)dim1 * (ulong)dim2;
                     if (nDim > uint.MaxValue)
                     {
-                        nMaxValue = uint.MaxValue / (dim0 * dim1);
+                        nMaxValue = (uint)(uint.MaxValue / ((ulong)dim0 * dim1));
                         uResult = 3;
                     }
                     break;

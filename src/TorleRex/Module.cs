@@ -215,18 +215,18 @@ namespace CYTANOR
 				{
 					if (sConnStr.StartsWith("LO"))
 					{
-						m_TagConditions.Add(sConnStr, lines);
-						m_TagConditions.Add(sConnStr.Replace("LO", "ListenOnly"),lines);
+						m_TagConditions[sConnStr] = lines;
+						m_TagConditions[sConnStr.Replace("LO", "ListenOnly")] = lines;
 					}
 					else if (sConnStr.StartsWith("ListenOnly"))
 					{
 						//keep both listenonly and LO.
-						m_TagConditions.Add(sConnStr, lines);
-						m_TagConditions.Add(sConnStr.Replace("ListenOnly", "LO"),lines);
+						m_TagConditions[sConnStr] = lines;
+						m_TagConditions[sConnStr.Replace("ListenOnly", "LO")] = lines;
 					}
 					else
 					{
-						m_TagConditions.Add(sConnStr, lines);
+						m_TagConditions[sConnStr] = lines;
 					}
 					return true;
 				}

@@ -103,6 +103,14 @@ namespace CYTANOR.Tests
             Assert.Equal(-1, storage.DataTypeIndex("Machine"));
             Assert.Equal(8, storage.DataTypeIndex("Later"));
             Assert.Equal("Later", storage.DataTypeName(later.DataType));
+
+            //a type used by a parent type and by a tag: both go with it
+            AddDataType(storage, "Unit", "Count", "DINT");
+            AddDataType(storage, "Cell", "Head", "Unit");
+            AddTag(storage, "Head", "Unit", 0, 0);
+            Assert.Equal(DATATYPE_ERR.VALID, storage.DeleteDataType("Unit", true));
+            Assert.Equal(-1, storage.DataTypeIndex("Cell"));
+            Assert.Null(storage.GetTag("0000!Head"));
         }
 
         [Fact]
@@ -134,6 +142,16 @@ namespace CYTANOR.Tests
             Assert.Equal("Level", storage.DeleteTag("0000!Rate").Name);
             storage.DeleteTag((ushort)0);
             Assert.Equal(0u, storage.TagCount);
+        }
+
+        [Fact]
+        public void LegacyNameGivesTheArraySize()
+        {
+            TagEntry tag = new TagEntry();
+            tag.Name = "Grid[1][2][3]";
+
+            Assert.True(tag.ParseLegacyName());
+            Assert.Equal("Grid[2,3,4]", tag.NameWithArray);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -16,6 +17,21 @@ namespace CYTANOR.Tests
         public void VersionIsClampedToTheDriverRange(string version, int expected)
         {
             Assert.Equal(expected, Storage.ImportAsVersion("NoTags.L5K", version).PLCVersion);
+        }
+
+        [Fact]
+        public void VersionIsReadWithADotWhateverTheCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(15, Storage.ImportAsVersion("NoTags.L5K", "14.00").PLCVersion);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -45,6 +61,9 @@ namespace CYTANOR.Tests
             Assert.Equal("Good parts", ((SubEntry)cell.SubItems[1]).Comment);
             Assert.Equal("CONTROL", storage.DataTypeName(((SubEntry)cell.SubItems[2]).DataType));
             Assert.Equal("BOOL", storage.DataTypeName(((SubEntry)cell.SubItems[3]).DataType));
+            //a ';' inside a member's description does not end it
+            Assert.Equal("Id; unique", ((SubEntry)storage.GetDataType("Station").SubItems[0]).Comment);
+            Assert.Equal(2, storage.GetDataType("Station").SubItems.Count);
 
             Assert.Equal(-1, storage.DataTypeIndex("BadFlags"));
             Assert.NotEqual(-1, storage.DataTypeIndex("GoodFlags"));

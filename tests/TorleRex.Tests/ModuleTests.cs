@@ -1,5 +1,7 @@
 using System;
 using System.Collections;
+using System.IO;
+using System.Text;
 using Xunit;
 
 namespace CYTANOR.Tests
@@ -116,6 +118,17 @@ namespace CYTANOR.Tests
                 "Local:5:C", "Local:5:I", "Local:6:C", "Local:6:I", "Local:6:O", "Local:7:C", "Local:7:I",
                 "Local:8:C", "Local:8:I", "Local:8:O", "Local:9:C", "Local:9:O", "Remote:1:C", "Remote:1:I",
                 "Remote:I", "Rio:I", "Scanner:2:I", "Scanner:I", "Scanner:O", "Scanner:S" }, names);
+        }
+
+        [Fact]
+        public void ModuleFileMayStartWithItsFirstModule()
+        {
+            string define = new StreamReader(typeof(DriverStorage).Assembly.GetManifestResourceStream("TorleRex.DAT.ModuleDefine.dat")).ReadToEnd();
+            DriverStorage storage = Storage.Create(new MemoryStream(Encoding.ASCII.GetBytes(define.Substring(define.IndexOf("MODULE")))));
+
+            //with no IGNORE section the controller 1756-L61 is an unknown module, skipped
+            Assert.True(new ParserEngine(storage).ImportFile(Storage.L5K("Modules.L5K")));
+            Assert.Equal("AB:1756_DI:I:0", Storage.TypeOf(storage, "0000!Local:1:I"));
         }
 
         #endregion Methods

@@ -23,12 +23,12 @@ namespace CYTANOR.Tests
             typeof(DriverStorage).GetField("m_PredefinedDT", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
-        public static DriverStorage Create()
+        public static DriverStorage Create(Stream moduleDefine = null)
         {
             Reset();
             Assembly program = typeof(DriverStorage).Assembly;
             return new DriverStorage(program.GetManifestResourceStream("TorleRex.DAT.PreDefineDT.dat"),
-                program.GetManifestResourceStream("TorleRex.DAT.ModuleDefine.dat"),
+                moduleDefine ?? program.GetManifestResourceStream("TorleRex.DAT.ModuleDefine.dat"),
                 program.GetManifestResourceStream("TorleRex.DAT.ModuleDT.dat"));
         }
 

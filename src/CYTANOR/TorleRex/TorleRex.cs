@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Globalization;
 
 namespace CYTANOR
 {   
@@ -202,7 +203,7 @@ namespace CYTANOR
                         if(pos != -1)
                         {
                             curLine = curLine.Substring(versionHead.Length);
-                            float v1 = float.Parse(curLine);
+                            float v1 = float.Parse(curLine, CultureInfo.InvariantCulture);
                             ushort version = (ushort)v1;
                             if(!VersionValidation(version))
                             {
@@ -439,7 +440,7 @@ namespace CYTANOR
 
         private string InsureLineEndsWith(StreamReader sr, string curLine, char endMark)
         {
-            if(curLine.IndexOf(endMark) != curLine.Length - 1)
+            if(curLine.LastIndexOf(endMark) != curLine.Length - 1)
             {
                 while((curLine = curLine + sr.ReadLine().Trim()) != null)
                 {
@@ -453,7 +454,7 @@ namespace CYTANOR
 
         private void ReadUntillLineEndsWith(StreamReader sr, string curLine, char endMark)
         {
-            if(curLine.IndexOf(endMark) != curLine.Length - 1)
+            if(curLine.LastIndexOf(endMark) != curLine.Length - 1)
             {
                 while((curLine = sr.ReadLine().Trim()) != null)
                 {
