@@ -44,10 +44,10 @@ namespace CYTANOR
             set
             {
                 m_Name = value;
-                if (value.Length > 0x20)
+                if (value.Length > Define.MaxDSNameLength)
                 {
                     //Name length should not long than 32 characters
-                    m_Name = m_Name.Substring(0, 0x20);
+                    m_Name = m_Name.Substring(0, Define.MaxDSNameLength);
                 }
             }
         }
@@ -254,11 +254,11 @@ namespace CYTANOR
 
             m_TagList = new DriverTagList(new UpperCompare());  //for case insensitive comparison
 
-            m_MaxTagCount = 65536;                
+            m_MaxTagCount = Define.MaxTagCount;                
 
             //Load data in old version, previous verson is 13, should be ok
-            m_DefVersionMin = 13;   //for Drive, it is 11
-            m_DefVersionMax = 16;
+            m_DefVersionMin = Define.DefPLCVerMin;   //for Drive, it is 11
+            m_DefVersionMax = Define.DefPLCVerMax;
 
             LoadPreDefinedDataTypes(preDefine);
             LoadModuleDataTypes(moduleDT);
@@ -277,7 +277,7 @@ namespace CYTANOR
         #region File IO
         public static byte[] GetInitTagDataBytes()
         {
-            Byte[] tagDataBytes = new byte[152];
+            Byte[] tagDataBytes = new byte[Define.SizeOfHeader];
 
             Byte[] val;
             uint curPos = 0;
@@ -1984,7 +1984,7 @@ namespace CYTANOR
         /// <returns>Length in bytes of all the tags/data types contained in the driver storage</returns>
         public uint CalculateByteLength()
         {
-            uint size = 152;
+            uint size = Define.SizeOfHeader;
 
             foreach (DataTypeEntry dt in m_DataTypeList)
             {
@@ -2211,7 +2211,7 @@ namespace CYTANOR
 
         public bool IsValidTagName(string strTagName)
         {
-            if ((strTagName.Length <= 0) || (strTagName.Length > 40))
+            if ((strTagName.Length <= 0) || (strTagName.Length > Define.MaxNameLength))
             {
                 return false;
             }
@@ -2248,7 +2248,7 @@ namespace CYTANOR
 
         public bool IsValidDataTypeName(string strDTName)
         {
-            if (strDTName.Length <= 0 || strDTName.Length > 40 || -1 != strDTName.IndexOf("__"))
+            if (strDTName.Length <= 0 || strDTName.Length > Define.MaxNameLength || -1 != strDTName.IndexOf("__"))
             {
                 return false;
             }
@@ -2332,7 +2332,7 @@ namespace CYTANOR
 
         private void WriteName(ref int curPos, ref Byte[] tagDataBytes)
         {
-            int head = 32;
+            int head = Define.MaxDSNameLength;
 
             Byte[] val;
             char c = '\0';

@@ -35,16 +35,16 @@ namespace CYTANOR
                 if (iCommentIndex != -1)
                 {
                     string value1 = newName.Substring(0, iCommentIndex);
-                    if (value1.Length <= 40)
+                    if (value1.Length <= Define.MaxNameLength)
                         m_Name = value1;
 
                     value1 = newName.Substring(iCommentIndex + 1);
-                    if (value1.Length <= 120)
+                    if (value1.Length <= Define.MaxCommentLength)
                         m_strComment = newName.Substring(iCommentIndex + 1);
                 }
                 else
                 {
-                    if (newName.Length <= 40)
+                    if (newName.Length <= Define.MaxNameLength)
                         m_Name = value;
                 }
             }

@@ -33,7 +33,7 @@ namespace CYTANOR
         {
             set
             {
-                if (value == null || value.Length <= 40)
+                if (value == null || value.Length <= Define.MaxNameLength)
                     m_Name = value;
             }
             get { return m_Name; }

@@ -22,10 +22,10 @@ namespace CYTANOR
         {
             if(m_DriverStorage.PLCVersion != versionNew && m_DriverStorage.PLCVersion == 0)
             {
-                if(versionNew > 16)
-                    m_DriverStorage.PLCVersion = 16;
-                else if(versionNew < 13)
-                    m_DriverStorage.PLCVersion = 13;
+                if(versionNew > Define.DefPLCVerMax)
+                    m_DriverStorage.PLCVersion = Define.DefPLCVerMax;
+                else if(versionNew < Define.DefPLCVerMin)
+                    m_DriverStorage.PLCVersion = Define.DefPLCVerMin;
                 else if(versionNew == 14)
                     m_DriverStorage.PLCVersion = 15;
                 else
