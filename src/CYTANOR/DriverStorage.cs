@@ -380,7 +380,7 @@ namespace CYTANOR
             val.CopyTo(tagDataBytes, curPos);
             curPos += val.Length;
 
-            uint nVersions = (uint)((uint)(((uint)m_PLCVersion) << 8) | (uint)m_CurrentVersion);
+            uint nVersions = ((uint)m_PLCVersion << 8) | m_CurrentVersion;
 
             val = BitConverter.GetBytes(nVersions);
             val.CopyTo(tagDataBytes, curPos);
@@ -470,7 +470,7 @@ namespace CYTANOR
                 return DATATYPE_ERR.ERR_NUM_SUB_ITEM;
             }
 
-            int nsubItems = (int)((dtMembersList.Count - 1) / 2);
+            int nsubItems = (dtMembersList.Count - 1) / 2;
             dt.SubItems = new ArrayList(nsubItems);
             int i;
 
@@ -1083,7 +1083,7 @@ namespace CYTANOR
             {
                 return null;
             }
-            return GetDataType((int)(ushort)m_DataTypeNameToIndex[strDataType]);
+            return GetDataType((ushort)m_DataTypeNameToIndex[strDataType]);
         }
 
         public void GetDataTypeNames(out ArrayList aDTNames)//get all DataType names
@@ -1144,7 +1144,7 @@ namespace CYTANOR
                     for (int i = 0; i < dt.SubItems.Count; ++i)
                     {
                         SubEntry sub = (SubEntry)dt.SubItems[i];
-                        DataTypeEntry subDT = GetDataType((int)sub.DataType);
+                        DataTypeEntry subDT = GetDataType(sub.DataType);
 
                         if (subDT.Name == strDTName)
                         {
@@ -1170,7 +1170,7 @@ namespace CYTANOR
 
                 if (oldTagNames.Contains(tag.Name) == true) //if we don't have a new tag, cannot access new tag in list
                 {
-                    DataTypeEntry dt = GetDataType((int)tag.DataType);
+                    DataTypeEntry dt = GetDataType(tag.DataType);
 
                     if (replacedDTList.Contains(dt.Name) == true && replacedTagList.Contains(tag.Name) == false)
                     {
@@ -1327,7 +1327,7 @@ namespace CYTANOR
             while (i < n)
             {
                 string strDef = vdtDef.SubEntries[j].ToString(); //DT def and name
-                string[] vsDef = strDef.Split(new char[] { (char)' ' });
+                string[] vsDef = strDef.Split(new char[] { ' ' });
 
                 if (vsDef.Length != 2)
                 {
@@ -1414,7 +1414,7 @@ namespace CYTANOR
 
             int iSize = Int32.Parse(strChassis);
 
-            iSize = (int)(iSize / 4); //should be 4, 8, 12, 16
+            iSize = iSize / 4; //should be 4, 8, 12, 16
             
             if (iSize < 1 || iSize > 4)
             {
@@ -1444,7 +1444,7 @@ namespace CYTANOR
             while (i < n)
             {
                 string strDef = vdtDef.SubEntries[j].ToString(); //DT def and name
-                string[] vsDef = strDef.Split(new char[] { (char)' ' });
+                string[] vsDef = strDef.Split(new char[] { ' ' });
 
                 if (vsDef.Length != 2)
                 {
@@ -1541,7 +1541,7 @@ namespace CYTANOR
 			while (i < n)
 			{
 				string strDef = vdtDef.SubEntries[j].ToString(); //DT def and name
-				string[] vsDef = strDef.Split(new char[] { (char)' ' });
+				string[] vsDef = strDef.Split(new char[] { ' ' });
 
 				if (vsDef.Length != 2)
 				{
@@ -1678,7 +1678,7 @@ namespace CYTANOR
             }
 
             ushort index = tagEntry.DataType;
-            DataTypeEntry newDT = GetDataType((int)index);
+            DataTypeEntry newDT = GetDataType(index);
 
 
             if (newDT.Name == "LINT_TC")
@@ -1698,7 +1698,7 @@ namespace CYTANOR
             {
                 if (newDT.GetSubItem(subName[i], ref index) == true)
                 {
-                    newDT = GetDataType((int)index);
+                    newDT = GetDataType(index);
 
                     if (newDT.Name == "LINT_TC")
                     {
@@ -2003,11 +2003,11 @@ namespace CYTANOR
             {
                 size += sc.SizeOf();
             }
-            uint pad = (uint)(size % 4);
+            uint pad = size % 4;
 
             if (pad != 0)
             {
-                size = (uint)(size + (4 - pad));
+                size = size + (4 - pad);
             }
             return size;
         }
@@ -2031,7 +2031,7 @@ namespace CYTANOR
 
             uint dims = tagEntry.ArrayData.GetArrayCount();
 
-            if (dims > 0 && GetDataType((int)tagEntry.DataType).SubItems.Count > 0)
+            if (dims > 0 && GetDataType(tagEntry.DataType).SubItems.Count > 0)
             {
                 return nDtSum * dims;
             }
@@ -2047,7 +2047,7 @@ namespace CYTANOR
 
             uint dims = tageEntry.ArrayData.GetArrayCount();
 
-            if (dims > 0 && GetDataType((int)tageEntry.DataType).SubItems.Count > 0)
+            if (dims > 0 && GetDataType(tageEntry.DataType).SubItems.Count > 0)
             {
                 return nDtSum * dims;
             }
@@ -2062,17 +2062,13 @@ namespace CYTANOR
             }
 
             ushort nCount = 1;
-            string retStr;
-
             foreach (Scope sc in m_ScopeList)
             {
                 ushort nTemp = (ushort)(nCount + sc.Names.Count);
 
                 if (nTemp > index)
                 {
-                    retStr = "PRG:" + sc.Names[index - nCount];
-
-                    return retStr;
+                    return "PRG:" + sc.Names[index - nCount];
                 }
                 nCount += (ushort)sc.Names.Count;
             }
@@ -2147,13 +2143,13 @@ namespace CYTANOR
 
                 GetDataTypeLeafCount(ref nSub, sub.DataType);
                 if (sub.ArrayDim > 0 &&
-                    GetDataType((int)sub.DataType).SubItems.Count > 0)
+                    GetDataType(sub.DataType).SubItems.Count > 0)
                 {
-                    count = (ushort)((ushort)(count + (ushort)(nSub * sub.ArrayDim)));
+                    count = (ushort)(count + nSub * sub.ArrayDim);
                 }
                 else
                 {
-                    count = (ushort)((ushort)(count + nSub));
+                    count = (ushort)(count + nSub);
                 }
             }
         }
@@ -2348,7 +2344,7 @@ namespace CYTANOR
                     c = '\0';
                 }
                 val = BitConverter.GetBytes(c);
-                val.CopyTo(tagDataBytes, (int)curPos);
+                val.CopyTo(tagDataBytes, curPos);
                 curPos += val.Length;
             }
         }
@@ -2402,8 +2398,6 @@ namespace CYTANOR
             {
                 StreamReader sr = new StreamReader(moduleDT);
                 string curLine;
-                ArrayList keyList = new ArrayList();
-                Hashtable keyTable = new Hashtable(47);
 
                 while ((curLine = sr.ReadLine()) != null)
                 {
@@ -2431,8 +2425,6 @@ namespace CYTANOR
             {
                 StreamReader sr = new StreamReader(preDefine);
                 string curLine;
-                ArrayList keyList = new ArrayList();
-                Hashtable keyTable = new Hashtable(47);
 
                 while ((curLine = sr.ReadLine()) != null)
                 {
@@ -2653,13 +2645,11 @@ namespace CYTANOR
 
         private void LoadModuleDefine(Stream moduleDefine)
         {
-            m_ModuleDefine = new Hashtable((int)(83));
+            m_ModuleDefine = new Hashtable(83);
             try
             {
                 StreamReader sr = new StreamReader(moduleDefine);
                 string curLine;
-                ArrayList keyList = new ArrayList();
-                Hashtable keyTable = new Hashtable(47);
 
                 if (ReadModuleIgnore(sr) == false)
                 {
@@ -2730,7 +2720,7 @@ namespace CYTANOR
                     foreach (string catNum in catNumList)
                     {
                         string key;
-                        string[] vsCatNum = catNum.Split(new char[] { (char)' ' });
+                        string[] vsCatNum = catNum.Split(new char[] { ' ' });
 
                         if (vsCatNum.Length == 3) //cat Num + Rack Vendor + Module Type
                         {

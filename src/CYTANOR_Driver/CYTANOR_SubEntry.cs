@@ -29,22 +29,20 @@ namespace CYTANOR
         {
             set
             {
-                string newName = value;
-
-                int iCommentIndex = newName.IndexOf('!');
+                int iCommentIndex = value.IndexOf('!');
                 if (iCommentIndex != -1)
                 {
-                    string value1 = newName.Substring(0, iCommentIndex);
-                    if (value1.Length <= Define.MaxNameLength)
-                        m_Name = value1;
+                    string strPart = value.Substring(0, iCommentIndex);
+                    if (strPart.Length <= Define.MaxNameLength)
+                        m_Name = strPart;
 
-                    value1 = newName.Substring(iCommentIndex + 1);
-                    if (value1.Length <= Define.MaxCommentLength)
-                        m_strComment = newName.Substring(iCommentIndex + 1);
+                    strPart = value.Substring(iCommentIndex + 1);
+                    if (strPart.Length <= Define.MaxCommentLength)
+                        m_strComment = strPart;
                 }
                 else
                 {
-                    if (newName.Length <= Define.MaxNameLength)
+                    if (value.Length <= Define.MaxNameLength)
                         m_Name = value;
                 }
             }

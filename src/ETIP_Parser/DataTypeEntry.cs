@@ -18,16 +18,15 @@ namespace CYTANOR
             get { return m_Name; }
             set
             {
-                string already = value;
-                int pos = already.IndexOf('!');
+                int pos = value.IndexOf('!');
                 if (pos != -1)
                 {
-                    string sub_str = already.Substring(0, pos);
+                    string sub_str = value.Substring(0, pos);
                     if (sub_str.Length <= Define.MaxNameLength)
                         m_Name = sub_str;
-                    sub_str = already.Substring(pos + 1);
+                    sub_str = value.Substring(pos + 1);
                     if (sub_str.Length <= Define.MaxCommentLength)
-                        m_strComment = already.Substring(pos + 1);
+                        m_strComment = sub_str;
                 }
                 else
                 {

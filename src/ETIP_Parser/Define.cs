@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-
-
 namespace CYTANOR
 {
     public class Define

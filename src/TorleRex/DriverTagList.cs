@@ -35,7 +35,7 @@ namespace CYTANOR
 		{
 			if (ContainsKey(key))
 			{
-				object value = this[key] as object;
+				object value = this[key];
 				m_ArrayList.Remove(value);
 				base.Remove(key);
 			}
@@ -43,7 +43,7 @@ namespace CYTANOR
 
 		public override void RemoveAt(int index)
 		{
-			object value = base.GetByIndex(index) as object;
+			object value = base.GetByIndex(index);
 			m_ArrayList.Remove(value);
 			base.RemoveAt(index);
 		}

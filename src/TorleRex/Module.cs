@@ -80,7 +80,7 @@ namespace CYTANOR
 			if (bRio)
 				m_bHaveRIO = true;
 
-			int iLen = (int)int.Parse(words[2]);
+			int iLen = int.Parse(words[2]);
 			VarDataType datatype = new VarDataType(words[3], iLen, bRack, bByte, bRio);
 
 			while((sCurr = sr.ReadLine()) != null)
@@ -88,7 +88,7 @@ namespace CYTANOR
 				sCurr = sCurr.Trim();
 				if (sCurr.IndexOf("END_DATATYPE") != -1)
 				{
-					m_DataTypesVar[(string)words[3]] = datatype;
+					m_DataTypesVar[words[3]] = datatype;
 					return true;
 				}
 				datatype.SubEntries.Add(sCurr);

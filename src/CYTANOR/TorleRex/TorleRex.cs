@@ -37,14 +37,13 @@ namespace CYTANOR
 
         public bool ImportFile(string strFileName)
         {
-            string strPathFilename = strFileName;
-            string strExt = strPathFilename.Substring(strPathFilename.LastIndexOf(".") + 1);
+            string strExt = strFileName.Substring(strFileName.LastIndexOf(".") + 1);
            
             if(m_DriverStorage.TagCount == 0)
             {	
-                int start = strPathFilename.LastIndexOfAny(new char[] { '\\', '/' }) + 1;
-                int end = strPathFilename.LastIndexOf(".") - start;
-                string strName = strPathFilename.Substring(start, end);
+                int start = strFileName.LastIndexOfAny(new char[] { '\\', '/' }) + 1;
+                int end = strFileName.LastIndexOf(".") - start;
+                string strName = strFileName.Substring(start, end);
                 m_DriverStorage.Name = strName;
             }
 
@@ -52,7 +51,7 @@ namespace CYTANOR
 
             if(string.Compare(strExt, "L5K", true) == 0)
             {
-                ret = ImportL5K(strPathFilename);
+                ret = ImportL5K(strFileName);
             }
             else
                 ret = false;
@@ -594,7 +593,7 @@ namespace CYTANOR
                 }                
 
                 TagEntry existingTag = m_DriverStorage.GetTag(strKey);
-                DataTypeEntry existingDT = m_DriverStorage.GetDataType((int)existingTag.DataType);
+                DataTypeEntry existingDT = m_DriverStorage.GetDataType(existingTag.DataType);
                 if(typeArray.NameWithArray != existingTag.NameWithArray
                     || strError != existingDT.Name)
                 {
@@ -741,7 +740,7 @@ namespace CYTANOR
                         for(int i = 0; i < numOfItems; i++)
 			            {
                             SubEntry subEntry = (SubEntry)existingDT.SubItems[i];
-                            DataTypeEntry dtEntry = m_DriverStorage.GetDataType((int)subEntry.DataType);
+                            DataTypeEntry dtEntry = m_DriverStorage.GetDataType(subEntry.DataType);
 
                             string strType;
                             if(subEntry.ArrayDim != 0)
@@ -828,8 +827,7 @@ namespace CYTANOR
 
             if(curLine.IndexOf("MODULE ") == -1)
                 return false;
-            string orgLine = curLine;
-            string [] moduleInst = orgLine.Split(new char[]{' '});
+            string [] moduleInst = curLine.Split(new char[]{' '});
             string deviceName = moduleInst[1];
             ReadItem(curLine, "Parent := ", out strParent);
 
