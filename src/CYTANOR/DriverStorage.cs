@@ -290,8 +290,8 @@ namespace CYTANOR
             val.CopyTo(tagDataBytes, (int)curPos);
             curPos += (uint)val.Length;
 
-            uint reference_cointer = 0;
-            val = BitConverter.GetBytes(reference_cointer);
+            uint reference_counter = 0;
+            val = BitConverter.GetBytes(reference_counter);
             val.CopyTo(tagDataBytes, (int)curPos);
             curPos += (uint)val.Length;
 
@@ -609,11 +609,11 @@ namespace CYTANOR
                 }
             }
 
-            bool bIgnoreDefault;
+            bool bFound;
 
-            tagArray = module.GetTags(strConn, bTryAll, out bIgnoreDefault);
+            tagArray = module.GetTags(strConn, bTryAll, out bFound);
 
-            if (bIgnoreDefault == false)
+            if (bFound == false)
             {
                 return MODULE_ERR.FAIL;
             }
@@ -1879,7 +1879,7 @@ namespace CYTANOR
         public TagEntry DeleteTags(IEnumerator er)
         {
             TagEntry entry = null;
-            DriverTagList temary = new DriverTagList(new UpperCompare());
+            DriverTagList newTagList = new DriverTagList(new UpperCompare());
             
             er.MoveNext();            
 
@@ -1895,7 +1895,7 @@ namespace CYTANOR
 
                 if (name != curName) //if not deleted
                 {                    
-                    temary.Add(name, tagEntry);
+                    newTagList.Add(name, tagEntry);
                     if (bFoundFirst == true)
                     {
                         bFoundFirst = false;
@@ -1916,7 +1916,7 @@ namespace CYTANOR
                         {
                             tagEntry = (TagEntry)m_TagList.GetByIndex(i);
                             name = tagEntry.ScopeIndex.ToString("X4") + "!" + tagEntry.Name;                            
-                            temary.Add(name, tagEntry);
+                            newTagList.Add(name, tagEntry);
                             if (bFoundFirst == true)
                             {
                                 bFoundFirst = false;
@@ -1926,7 +1926,7 @@ namespace CYTANOR
                     }
                 }
             }           
-            m_TagList = temary;
+            m_TagList = newTagList;
             
             return entry;
         }
@@ -2040,14 +2040,14 @@ namespace CYTANOR
 
         public uint GetTagLeafCount(int tagIndex)
         {
-            TagEntry tageEntry = (TagEntry)m_TagList.GetByIndex(tagIndex);
+            TagEntry tagEntry = (TagEntry)m_TagList.GetByIndex(tagIndex);
             ushort nDtSum = 0;
 
-            GetDataTypeLeafCount(ref nDtSum, tageEntry.DataType);
+            GetDataTypeLeafCount(ref nDtSum, tagEntry.DataType);
 
-            uint dims = tageEntry.ArrayData.GetArrayCount();
+            uint dims = tagEntry.ArrayData.GetArrayCount();
 
-            if (dims > 0 && GetDataType(tageEntry.DataType).SubItems.Count > 0)
+            if (dims > 0 && GetDataType(tagEntry.DataType).SubItems.Count > 0)
             {
                 return nDtSum * dims;
             }
@@ -2454,7 +2454,7 @@ namespace CYTANOR
         private static void ParseDTHeaderInfo(string info, PredefinedDataType dt)
         {
             string strTitle = null;
-            int nVersion = 0;
+            int nValue = 0;
             int pos = info.IndexOf(":=");
 
             if (pos == -1)
@@ -2462,23 +2462,23 @@ namespace CYTANOR
                 return;
             }
             strTitle = info.Substring(0, pos);
-            nVersion = Int32.Parse(info.Substring(pos + 2));
+            nValue = Int32.Parse(info.Substring(pos + 2));
 
             if (strTitle == "VersionMin") //Getting for V2 not relevant for V1
             {
-                dt.versionMin = (ushort)nVersion;
+                dt.versionMin = (ushort)nValue;
                 return;
             }
 
             if (strTitle == "VersionMax") //Getting for V2 not relevant for V1
             {
-                dt.versionMax = (ushort)nVersion;
+                dt.versionMax = (ushort)nValue;
                 return;
             }
 
             if (strTitle == "Attribute") //Getting for V2 not relevant for V1
             {
-                dt.attribute = (ushort)nVersion;                
+                dt.attribute = (ushort)nValue;                
             }
         }
 

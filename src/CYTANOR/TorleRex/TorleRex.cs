@@ -183,8 +183,8 @@ namespace CYTANOR
                 int tagImportCount = 0;
                 int aliasImportCount = 0;
                 int moduleImportCount = 0;
-                Scope aliasScope = null;
-                int aliasScopeIndex = 0;            
+                Scope programScope = null;
+                int programScopeIndex = 0;            
 
                 ArrayList oldDTNames;
                 m_DriverStorage.GetDataTypeNames(out oldDTNames);
@@ -202,8 +202,8 @@ namespace CYTANOR
                         if(pos != -1)
                         {
                             curLine = curLine.Substring(versionHead.Length);
-                            float v1 = float.Parse(curLine, CultureInfo.InvariantCulture);
-                            ushort version = (ushort)v1;
+                            float fVersion = float.Parse(curLine, CultureInfo.InvariantCulture);
+                            ushort version = (ushort)fVersion;
                             if(!VersionValidation(version))
                             {
                                 sr.Close();
@@ -229,7 +229,7 @@ namespace CYTANOR
                         if(curLine.IndexOf("MODULE") != -1)
                         {
                             curSection = FILE_SECTION.MODULES;
-                            failedStructList = RetryFailedDatatType(failedStructList, invalidDataTypes, true, ref dataTypeImportCount);
+                            failedStructList = RetryFailedDataType(failedStructList, invalidDataTypes, true, ref dataTypeImportCount);
                         }
                     }
 
@@ -291,7 +291,7 @@ namespace CYTANOR
                             curLine = InsureLineEndsWith(sr, curLine, ';');
                             aliasList.Add(strInst);
                             aliasList.Add(strType);
-                            aliasList.Add(aliasScopeIndex.ToString());
+                            aliasList.Add(programScopeIndex.ToString());
                             ArrayList commentList = GetCommentListForTagAlias(curLine);
                             aliasList.Add(commentList);
                         }
@@ -325,11 +325,11 @@ namespace CYTANOR
                                 curLine = curLine.Substring(0, pos);
 
                             // make one program to one scope first
-                            aliasScopeIndex = 1;
+                            programScopeIndex = 1;
                             if(m_DriverStorage.ScopeCount == 0)
                             {
-                                aliasScope = new Scope();
-                                m_DriverStorage.ScopeList.Add(aliasScope);
+                                programScope = new Scope();
+                                m_DriverStorage.ScopeList.Add(programScope);
                             }
                             else
                             {
@@ -339,33 +339,33 @@ namespace CYTANOR
                                     if(scope.Type == 0)
                                     {
                                         bFind = true;
-                                        aliasScope = scope;
+                                        programScope = scope;
                                         break;
                                     }
-                                    aliasScopeIndex += scope.Names.Count;
+                                    programScopeIndex += scope.Names.Count;
                                 }
                                 if(!bFind)
                                 {
-                                    aliasScope = new Scope();
-                                    m_DriverStorage.ScopeList.Add(aliasScope);
+                                    programScope = new Scope();
+                                    m_DriverStorage.ScopeList.Add(programScope);
                                 }
                             }
 
-                            bool bFind2 = false;
-                            foreach(string name in aliasScope.Names)
+                            bool bFoundName = false;
+                            foreach(string name in programScope.Names)
                             {
                                 if(name == curLine)
                                 {
-                                    bFind2 = true;
+                                    bFoundName = true;
                                     break;
                                 }
-                                aliasScopeIndex ++;
+                                programScopeIndex ++;
                             }
 
-                            if(bFind2)
+                            if(bFoundName)
                                 continue;
 
-                            aliasScope.Names.Add(curLine);
+                            programScope.Names.Add(curLine);
                             continue;
                             
                         }
@@ -399,7 +399,7 @@ namespace CYTANOR
                             curLine = InsureLineEndsWith(sr, curLine, ';');
                             aliasList.Add(strInst);
                             aliasList.Add(strType);
-                            aliasList.Add(aliasScopeIndex.ToString());
+                            aliasList.Add(programScopeIndex.ToString());
                             ArrayList commentList = GetCommentListForTagAlias(curLine);
                             aliasList.Add(commentList);
                         }
@@ -410,7 +410,7 @@ namespace CYTANOR
                             curLine = InsureLineEndsWith(sr, curLine, ';');
                             ArrayList commentList = GetCommentListForTagAlias(curLine);
 
-                            if(ImportTag(strInst, strType, (ushort)aliasScopeIndex, tagFailedList, tagReplacedList, IMPORT_DATA_RANGE.ALL, true, false, commentList))
+                            if(ImportTag(strInst, strType, (ushort)programScopeIndex, tagFailedList, tagReplacedList, IMPORT_DATA_RANGE.ALL, true, false, commentList))
                                 tagImportCount ++;
                         }
                         continue;
@@ -548,42 +548,42 @@ namespace CYTANOR
             IMPORT_DATA_RANGE range, bool bFromRSLogix, bool bIsAlias, 
             ArrayList cmtLst)
         {
-            TagEntry typeArray = new TagEntry();
-            typeArray.Name = strTagName;
-            typeArray.ScopeIndex = scopeIndex;
+            TagEntry tagEntry = new TagEntry();
+            tagEntry.Name = strTagName;
+            tagEntry.ScopeIndex = scopeIndex;
             
             if(bIsAlias)
-                typeArray.IsAlias = true;
+                tagEntry.IsAlias = true;
 	
-            string strError;
-            if(!typeArray.ParseDataTypeArray(strDataType, out strError))
+            string strDTName;
+            if(!tagEntry.ParseDataTypeArray(strDataType, out strDTName))
             {
-                tagFailedList.Add(typeArray.Name);
-                tagFailedList.Add(strError);
+                tagFailedList.Add(tagEntry.Name);
+                tagFailedList.Add(strDTName);
                 tagFailedList.Add(scopeIndex.ToString());
                 return false;
             }
 
-            if(bFromRSLogix && CheckInternalDTName(strError))
+            if(bFromRSLogix && CheckInternalDTName(strDTName))
             {
-                tagFailedList.Add(typeArray.Name);
-                tagFailedList.Add(strError);
+                tagFailedList.Add(tagEntry.Name);
+                tagFailedList.Add(strDTName);
                 tagFailedList.Add(scopeIndex.ToString());
                 return false;
             }
 
             uint nDTIndex;
-            if(!m_DriverStorage.ConfirmDataType(strError, out nDTIndex))
+            if(!m_DriverStorage.ConfirmDataType(strDTName, out nDTIndex))
             {
                 tagFailedList.Add(strTagName);
-                tagFailedList.Add(strError);
+                tagFailedList.Add(strDTName);
                 tagFailedList.Add(scopeIndex.ToString());
                 return false;
             }
-            typeArray.DataType = (ushort)nDTIndex;
+            tagEntry.DataType = (ushort)nDTIndex;
 
             // Confirm existing tag with the same name
-            string strKey = scopeIndex.ToString("X4") + "!" + typeArray.Name;
+            string strKey = scopeIndex.ToString("X4") + "!" + tagEntry.Name;
             int indexTag = m_DriverStorage.GetTagIndex(strKey);
             if(indexTag != -1)
             {
@@ -594,8 +594,8 @@ namespace CYTANOR
 
                 TagEntry existingTag = m_DriverStorage.GetTag(strKey);
                 DataTypeEntry existingDT = m_DriverStorage.GetDataType(existingTag.DataType);
-                if(typeArray.NameWithArray != existingTag.NameWithArray
-                    || strError != existingDT.Name)
+                if(tagEntry.NameWithArray != existingTag.NameWithArray
+                    || strDTName != existingDT.Name)
                 {
                     if(!tagReplacedList.Contains(existingTag.Name))
                     {
@@ -612,9 +612,9 @@ namespace CYTANOR
             }
 
             if(cmtLst != null && cmtLst.Count > 0)
-                typeArray.Comment = cmtLst;
+                tagEntry.Comment = cmtLst;
 
-            m_DriverStorage.AddTag(typeArray);
+            m_DriverStorage.AddTag(tagEntry);
             return true;            
         }
 
@@ -677,7 +677,7 @@ namespace CYTANOR
 		}
 
         // return valid dataType list
-        private ArrayList RetryFailedDatatType(ArrayList failedStructList, Hashtable invalidDataTypes, bool bFromRSLogix, ref int addCount)
+        private ArrayList RetryFailedDataType(ArrayList failedStructList, Hashtable invalidDataTypes, bool bFromRSLogix, ref int addCount)
         {
             int failedCount = failedStructList.Count;
             ArrayList newFailedList = new ArrayList();
@@ -695,7 +695,7 @@ namespace CYTANOR
                     addCount ++;
             }
             if(failedCount != newFailedList.Count)
-                newFailedList = RetryFailedDatatType(newFailedList, invalidDataTypes, bFromRSLogix, ref addCount);
+                newFailedList = RetryFailedDataType(newFailedList, invalidDataTypes, bFromRSLogix, ref addCount);
 
             return newFailedList;
         }
@@ -818,10 +818,10 @@ namespace CYTANOR
         
         private bool ImportModuleDefine(StreamReader sr, string curLine, out ArrayList tagArray, ArrayList failedModules)
         {
-            string strParent = null, strPortID = null, 
-                strCommMethod = null, strConn = null, strTakeOver = null, 
+            string strParent = null, strCatNum = null, 
+                strCommMethod = null, strConn = null, strRevision = null, 
                 strSlot = null, strPrimInput = null, strPrimOutput = null,
-                strSecInput = null, strBackPlane = null, strNodeAddress = null;
+                strSecInput = null, strChassis = null, strNodeAddress = null;
 
             tagArray = null;
 
@@ -835,15 +835,15 @@ namespace CYTANOR
             {
                 if(strParent == null && ReadItem(curLine, "Parent := ", out strParent))
                     continue;
-                if(strPortID == null && ReadItem(curLine, "CatalogNumber := ", out strPortID))
+                if(strCatNum == null && ReadItem(curLine, "CatalogNumber := ", out strCatNum))
                     continue;
-                if(strTakeOver == null && ReadItem(curLine, "Major := ", out strTakeOver))
+                if(strRevision == null && ReadItem(curLine, "Major := ", out strRevision))
                     continue;
                 if(strCommMethod == null && ReadItem(curLine, "CommMethod := ", out strCommMethod))
                     continue;
                 if(strConn == null && ReadItem(curLine, "CONNECTION ", out strConn))
                     continue;
-                if(strBackPlane == null && ReadItem(curLine, "ChassisSize := ", out strBackPlane))
+                if(strChassis == null && ReadItem(curLine, "ChassisSize := ", out strChassis))
                     continue;
                 if(strSlot == null && ReadItem(curLine, "Slot := ", out strSlot))
                     continue;
@@ -860,7 +860,7 @@ namespace CYTANOR
                     break;
             }
 
-            if(strPortID == null)
+            if(strCatNum == null)
             {
                 failedModules.Add(deviceName);
                 failedModules.Add("Unknown Module");
@@ -875,32 +875,32 @@ namespace CYTANOR
             }
 
             bool bParentIsRack = m_DriverStorage.RackList.ContainsKey(strParent);
-            bool bHaveRevMatch = m_DriverStorage.ModuleHaveRevision(strPortID);
+            bool bHaveRevMatch = m_DriverStorage.ModuleHaveRevision(strCatNum);
             bool bIgnoreCN, bHaveCN, bHaveRack, bHaveDNet, bHaveGeneric, bHaveRIO;
-            if(bHaveRevMatch && strTakeOver != null)
+            if(bHaveRevMatch && strRevision != null)
             {
                 // Try Catalog Number + Revision first
-                bIgnoreCN = m_DriverStorage.ModuleIgnoreConn(strPortID, strTakeOver);
-                bHaveCN = m_DriverStorage.ModuleHaveConm(strPortID, strTakeOver);
-                m_DriverStorage.ModuleHaveVDT(strPortID, strTakeOver);
-                bHaveRack = m_DriverStorage.ModuleHaveRack(strPortID, strTakeOver);
-                bHaveDNet = m_DriverStorage.ModuleHaveDNet(strPortID, strTakeOver);
-                bHaveGeneric = m_DriverStorage.ModuleHaveGeneric(strPortID, strTakeOver);
-                bHaveRIO = m_DriverStorage.ModuleHaveRIO(strPortID, strTakeOver);
+                bIgnoreCN = m_DriverStorage.ModuleIgnoreConn(strCatNum, strRevision);
+                bHaveCN = m_DriverStorage.ModuleHaveConm(strCatNum, strRevision);
+                m_DriverStorage.ModuleHaveVDT(strCatNum, strRevision);
+                bHaveRack = m_DriverStorage.ModuleHaveRack(strCatNum, strRevision);
+                bHaveDNet = m_DriverStorage.ModuleHaveDNet(strCatNum, strRevision);
+                bHaveGeneric = m_DriverStorage.ModuleHaveGeneric(strCatNum, strRevision);
+                bHaveRIO = m_DriverStorage.ModuleHaveRIO(strCatNum, strRevision);
                 if(bHaveGeneric)
                     bIgnoreCN = true;
             }
             else
             {
                 // Try only Catalog Number
-                bIgnoreCN = m_DriverStorage.ModuleIgnoreConn(strPortID);
-                bHaveCN = m_DriverStorage.ModuleHaveConm(strPortID);
+                bIgnoreCN = m_DriverStorage.ModuleIgnoreConn(strCatNum);
+                bHaveCN = m_DriverStorage.ModuleHaveConm(strCatNum);
                 //Right now Port and Adapter IO rely on Comm Method only, no VDT CN
-                m_DriverStorage.ModuleHaveVDT(strPortID);
-                bHaveRack = m_DriverStorage.ModuleHaveRack(strPortID);
-                bHaveDNet = m_DriverStorage.ModuleHaveDNet(strPortID);
-                bHaveGeneric = m_DriverStorage.ModuleHaveGeneric(strPortID);
-                bHaveRIO = m_DriverStorage.ModuleHaveRIO(strPortID);
+                m_DriverStorage.ModuleHaveVDT(strCatNum);
+                bHaveRack = m_DriverStorage.ModuleHaveRack(strCatNum);
+                bHaveDNet = m_DriverStorage.ModuleHaveDNet(strCatNum);
+                bHaveGeneric = m_DriverStorage.ModuleHaveGeneric(strCatNum);
+                bHaveRIO = m_DriverStorage.ModuleHaveRIO(strCatNum);
                 if(bHaveGeneric)
                     bIgnoreCN = true;
             }
@@ -926,14 +926,14 @@ namespace CYTANOR
             //RIO Module
             if(bHaveRIO)
             {
-                if(strBackPlane == null)
+                if(strChassis == null)
                     return true;
 
-                switch(m_DriverStorage.AddModuleDefine(strPortID, strTakeOver, strCommMethod, true, out tagArray))
+                switch(m_DriverStorage.AddModuleDefine(strCatNum, strRevision, strCommMethod, true, out tagArray))
                 {
                     case MODULE_ERR.FAIL:
                         failedModules.Add(deviceName);
-                        failedModules.Add(strPortID);
+                        failedModules.Add(strCatNum);
                         goto IMPORT_MODULE_END;
                     case MODULE_ERR.UNKNOWN:
                         tagArray = null;
@@ -955,7 +955,7 @@ namespace CYTANOR
                     indexedTagArray.Add(instName);
 
                     string newDescription;
-                    if(!m_DriverStorage.AddModuleVDTRIO(strPortID, strTakeOver, defaultTagInfo[1], strBackPlane, out newDescription))
+                    if(!m_DriverStorage.AddModuleVDTRIO(strCatNum, strRevision, defaultTagInfo[1], strChassis, out newDescription))
                     {
                         goto IMPORT_MODULE_END;
                     }
@@ -968,11 +968,11 @@ namespace CYTANOR
 
             if(bParentIsRack && strCommMethod != null && strConn == null)
             {
-                switch(m_DriverStorage.AddModuleDefine(strPortID, strTakeOver, strCommMethod, true, out tagArray))
+                switch(m_DriverStorage.AddModuleDefine(strCatNum, strRevision, strCommMethod, true, out tagArray))
                 {
                     case MODULE_ERR.FAIL:
                         failedModules.Add(deviceName);
-                        failedModules.Add(strPortID);
+                        failedModules.Add(strCatNum);
                         goto IMPORT_MODULE_END;
                     case MODULE_ERR.UNKNOWN:
                         tagArray = null;
@@ -985,7 +985,7 @@ namespace CYTANOR
                 if(strSlot == null || tagArray == null)
                 {
                     failedModules.Add(deviceName);
-                    failedModules.Add(strPortID);
+                    failedModules.Add(strCatNum);
                     tagArray = null;
                     return false;
                 }
@@ -995,7 +995,7 @@ namespace CYTANOR
                 if(!m_DriverStorage.GetModuleRackInfo(rackID, out rackInfo))
                 {
                     failedModules.Add(deviceName);
-                    failedModules.Add(strPortID);
+                    failedModules.Add(strCatNum);
                     tagArray = null;
                     return false;
                 }
@@ -1010,7 +1010,7 @@ namespace CYTANOR
                         if(defaultTagInfo.Length < 2)
                         {
                             failedModules.Add(deviceName);
-                            failedModules.Add(strPortID);
+                            failedModules.Add(strCatNum);
                             tagArray = null;
                             return false;
                         }
@@ -1033,14 +1033,14 @@ namespace CYTANOR
             }
 
             //Try Adapter IO Connection
-            if(bHaveRack && strBackPlane != null && strCommMethod != null)
+            if(bHaveRack && strChassis != null && strCommMethod != null)
             {
 
-                switch(m_DriverStorage.AddModuleDefine(strPortID, strTakeOver, strCommMethod, true, out tagArray))
+                switch(m_DriverStorage.AddModuleDefine(strCatNum, strRevision, strCommMethod, true, out tagArray))
                 {
                     case MODULE_ERR.FAIL:
                         failedModules.Add(deviceName);
-                        failedModules.Add(strPortID);
+                        failedModules.Add(strCatNum);
                         goto IMPORT_MODULE_END;
                     case MODULE_ERR.UNKNOWN:
                         tagArray = null;
@@ -1061,14 +1061,14 @@ namespace CYTANOR
                     indexedTagArray.Add(instName);
 
                     string newDescription;
-                    if(!m_DriverStorage.AddModuleVDTRack(strPortID, strTakeOver, defaultTagInfo[1], strBackPlane, out newDescription))
+                    if(!m_DriverStorage.AddModuleVDTRack(strCatNum, strRevision, defaultTagInfo[1], strChassis, out newDescription))
                     {
                         goto IMPORT_MODULE_END;
                     }
                     indexedTagArray.Add(newDescription);
                 }
                 tagArray = indexedTagArray;
-                m_DriverStorage.RackList[deviceName] = strPortID;
+                m_DriverStorage.RackList[deviceName] = strCatNum;
                 return true;
             }
 
@@ -1082,18 +1082,18 @@ namespace CYTANOR
                 }
                 string strConnOrg = strConn;
                 strConn += " " + strCommMethod;
-                switch(m_DriverStorage.AddModuleDefine(strPortID, strTakeOver, strConn, false, out tagArray))
+                switch(m_DriverStorage.AddModuleDefine(strCatNum, strRevision, strConn, false, out tagArray))
                 {
                     // Can't find mixed-case definition
                     case MODULE_ERR.FAIL:
                     case MODULE_ERR.UNKNOWN:
                     case MODULE_ERR.IGNORE:
                     {
-                        switch(m_DriverStorage.AddModuleDefine(strPortID, strTakeOver, strConnOrg, true, out tagArray))
+                        switch(m_DriverStorage.AddModuleDefine(strCatNum, strRevision, strConnOrg, true, out tagArray))
                         {
                             case MODULE_ERR.FAIL:
                                 failedModules.Add(deviceName);
-                                failedModules.Add(strPortID);
+                                failedModules.Add(strCatNum);
                                 goto IMPORT_MODULE_END;
                             case MODULE_ERR.UNKNOWN:
                                 tagArray = null;
@@ -1113,17 +1113,17 @@ namespace CYTANOR
             else
             {
                 // Try Generic Connection
-                switch(m_DriverStorage.AddModuleDefine(strPortID, strTakeOver, strConn, true, out tagArray))
+                switch(m_DriverStorage.AddModuleDefine(strCatNum, strRevision, strConn, true, out tagArray))
                 {
                     case MODULE_ERR.FAIL:                
                     {
                         if(strCommMethod != null)
                         {
-                            switch(m_DriverStorage.AddModuleDefine(strPortID, strTakeOver, strCommMethod, true, out tagArray))
+                            switch(m_DriverStorage.AddModuleDefine(strCatNum, strRevision, strCommMethod, true, out tagArray))
                             {
                                 case MODULE_ERR.FAIL:
                                     failedModules.Add(deviceName);
-                                    failedModules.Add(strPortID);
+                                    failedModules.Add(strCatNum);
                                     goto IMPORT_MODULE_END;
                                 case MODULE_ERR.UNKNOWN:
                                     tagArray = null;
@@ -1136,7 +1136,7 @@ namespace CYTANOR
                         else
                         {
                             failedModules.Add(deviceName);
-                            failedModules.Add(strPortID);
+                            failedModules.Add(strCatNum);
                             goto IMPORT_MODULE_END;
                         }
                         break;
@@ -1155,7 +1155,7 @@ namespace CYTANOR
                 if(strParent == null)
                 {
                     failedModules.Add(deviceName);
-                    failedModules.Add(strPortID);
+                    failedModules.Add(strCatNum);
                     tagArray = null;
                     return false;
                 }
@@ -1191,7 +1191,7 @@ namespace CYTANOR
                     else
                     {
                         failedModules.Add(deviceName);
-                        failedModules.Add(strPortID);
+                        failedModules.Add(strCatNum);
                         tagArray = null;
                         return false;
                     }
@@ -1204,10 +1204,10 @@ namespace CYTANOR
                             {
                                 case 'I':
                                 {
-                                    if(strPrimInput == null || !m_DriverStorage.AddModuleVDTByte(strPortID, strTakeOver, defaultTagInfo[1], int.Parse(strPrimInput)))
+                                    if(strPrimInput == null || !m_DriverStorage.AddModuleVDTByte(strCatNum, strRevision, defaultTagInfo[1], int.Parse(strPrimInput)))
                                     {
                                         failedModules.Add(deviceName);
-                                        failedModules.Add(strPortID);
+                                        failedModules.Add(strCatNum);
                                         tagArray = null;
                                         return false;
                                     }
@@ -1216,10 +1216,10 @@ namespace CYTANOR
                                 }
                                 case 'O':
                                 {
-                                    if(strPrimOutput == null || !m_DriverStorage.AddModuleVDTByte(strPortID, strTakeOver, defaultTagInfo[1], int.Parse(strPrimOutput)))
+                                    if(strPrimOutput == null || !m_DriverStorage.AddModuleVDTByte(strCatNum, strRevision, defaultTagInfo[1], int.Parse(strPrimOutput)))
                                     {
                                         failedModules.Add(deviceName);
-                                        failedModules.Add(strPortID);
+                                        failedModules.Add(strCatNum);
                                         tagArray = null;
                                         return false;
                                     }
@@ -1228,10 +1228,10 @@ namespace CYTANOR
                                 }
                                 case 'S':
                                 {
-                                    if(strSecInput == null || !m_DriverStorage.AddModuleVDTByte(strPortID, strTakeOver, defaultTagInfo[1], int.Parse(strSecInput)))
+                                    if(strSecInput == null || !m_DriverStorage.AddModuleVDTByte(strCatNum, strRevision, defaultTagInfo[1], int.Parse(strSecInput)))
                                     {
                                         failedModules.Add(deviceName);
-                                        failedModules.Add(strPortID);
+                                        failedModules.Add(strCatNum);
                                         tagArray = null;
                                         return false;
                                     }
