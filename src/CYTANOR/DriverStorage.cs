@@ -2239,7 +2239,7 @@ namespace CYTANOR
 
         private bool IsAsciiDigit(char c)
         {
-            return ((('0') <= (c)) && ((c) <= ('9')));
+            return ('0' <= c) && (c <= '9');
         }
 
         public bool IsValidDataTypeName(string strDTName)

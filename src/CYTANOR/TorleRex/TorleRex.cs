@@ -336,7 +336,7 @@ namespace CYTANOR
                                 bool bFind = false;
                                 foreach(Scope scope in m_DriverStorage.ScopeList)
                                 {
-                                    if(scope.Type == 0)
+                                    if(scope.Type == (ushort)SCOPE_TYPE.PROGRAM)
                                     {
                                         bFind = true;
                                         programScope = scope;
